@@ -62,13 +62,13 @@ namespace oasToApiProxy
                     UseShellExecute = false
                 });
                 var apiProxyName = specNameWithNoExtension.Replace('.', '_').Split('.')[0];
-                var commandToRun = "openapi2apigee generateApi \"" + apiProxyName + "\" -s \"" + specsDirectory + "\\" + specFileName + "\" -d ./";
+                var commandToRun = "openapi2apigee generateApi \"" + apiProxyName + "\" -s \"" + Path.Combine(specsDirectory, specFileName) + "\" -d ./";
 
                 process.StandardInput.WriteLine(commandToRun);
                 
-                var path = System.Reflection.Assembly.GetExecutingAssembly().Location.Replace("\\oasToApiProxy.exe", "");
-                var apiProxiesDirectory = path + "\\" + apiProxyName + "\\apiproxy";
-                var apiProxyZipPath = path + "\\" + apiProxyName +"\\apiproxy.zip";
+                var path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                var apiProxiesDirectory = Path.Combine(path, apiProxyName, "apiproxy");
+                var apiProxyZipPath = Path.Combine(path, apiProxyName, "apiproxy.zip");
 
                 Thread.Sleep(5000);
                 
@@ -101,7 +101,7 @@ namespace oasToApiProxy
                                 var deployed = ApiCalls.DeployApiProxy(org, env, apiProxyName, apiPRoxy.revision.Last());
                             }
 
-                            var apiRootDirectory = path + "\\" + apiProxyName;
+                            var apiRootDirectory = Path.Combine(path, apiProxyName);
                             if (Directory.Exists(apiRootDirectory))
                             {
                                 Directory.Delete(apiRootDirectory, true);
