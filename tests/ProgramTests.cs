@@ -23,6 +23,7 @@ public class ProgramTests
         var folder = Directory.CreateTempSubdirectory().FullName;
         var spec = "{\"swagger\":\"2.0\",\"info\":{\"title\":\"Orders\",\"version\":\"1\"},\"host\":\"h\",\"schemes\":[\"https\"],\"paths\":{}}";
         File.WriteAllText(Path.Combine(folder, "orders.v1.json"), spec);
+        File.WriteAllText(Path.Combine(folder, "orders_v1.yaml"), spec); // same proxy name: imported as revision 2
         File.WriteAllText(Path.Combine(folder, "notes.txt"), spec);
         return folder;
     }
@@ -47,5 +48,6 @@ public class ProgramTests
         var log = Run(Specs(), "org", "test,prod");
         Assert.Contains("/test/apis/orders_v1/revisions/1/deployments HTTP/1.1\" 200", log);
         Assert.Contains("/prod/apis/orders_v1/revisions/1/deployments HTTP/1.1\" 200", log);
+        Assert.Contains("/prod/apis/orders_v1/revisions/2/deployments HTTP/1.1\" 200", log);
     }
 }
