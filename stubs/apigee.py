@@ -18,7 +18,7 @@ class Apigee(BaseHTTPRequestHandler):
     def do_GET(self):
         m = re.fullmatch(r'/v1/organizations/([^/]+)/apis/([^/?]+)', self.path)
         if m and m.groups() in revisions:
-            return self.answer(200, {'name': m[2], 'revision': [str(r) for r in range(1, revisions[m.groups()] + 1)]})
+            return self.answer(200, {'revision': [str(r) for r in range(1, revisions[m.groups()] + 1)]})
         self.answer(404, {'message': 'no such proxy'})
 
     def do_POST(self):
@@ -32,7 +32,7 @@ class Apigee(BaseHTTPRequestHandler):
             if not any(n.startswith('apiproxy/') for n in names):
                 return self.answer(400, {'message': 'not a proxy bundle'})
             revisions[m.groups()] = revisions.get(m.groups(), 0) + 1
-            return self.answer(201, {'name': m[2], 'revision': str(revisions[m.groups()])})
+            return self.answer(201, {'revision': str(revisions[m.groups()])})
         m = re.fullmatch(r'/v1/organizations/([^/]+)/environments/([^/]+)/apis/([^/]+)/revisions/(\d+)/deployments', self.path)
         if m and 0 < int(m[4]) <= revisions.get((m[1], m[3]), 0):
             return self.answer(200, {'environment': m[2], 'revision': m[4]})

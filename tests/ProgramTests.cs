@@ -21,6 +21,7 @@ public class ProgramTests
     static string Specs()
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
+        Directory.SetCurrentDirectory(folder);
         var spec = "{\"swagger\":\"2.0\",\"info\":{\"title\":\"Orders\",\"version\":\"1\"},\"host\":\"h\",\"schemes\":[\"https\"],\"paths\":{}}";
         File.WriteAllText(Path.Combine(folder, "orders.v1.json"), spec);
         File.WriteAllText(Path.Combine(folder, "orders_v1.yaml"), spec); // same proxy name: imported as revision 2

@@ -62,15 +62,16 @@ namespace oasToApiProxy
                     UseShellExecute = false
                 });
                 var apiProxyName = specNameWithNoExtension.Replace('.', '_').Split('.')[0];
-                var commandToRun = "openapi2apigee generateApi \"" + apiProxyName + "\" -s \"" + Path.Combine(specsDirectory, specFileName) + "\" -d ./";
+                var path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                var commandToRun = "openapi2apigee generateApi \"" + apiProxyName + "\" -s \"" + Path.Combine(specsDirectory, specFileName) + "\" -d \"" + path + "\"";
 
                 process.StandardInput.WriteLine(commandToRun);
                 
-                var path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 var apiProxiesDirectory = Path.Combine(path, apiProxyName, "apiproxy");
                 var apiProxyZipPath = Path.Combine(path, apiProxyName, "apiproxy.zip");
 
-                Thread.Sleep(5000);
+                process.StandardInput.Close();
+                process.WaitForExit();
                 
                 //Create bundle
                 if (!File.Exists(apiProxyZipPath))
