@@ -96,10 +96,10 @@ namespace oasToApiProxy
                         foreach (var env in envs)
                         {
                             var importSucceeded = ApiCalls.GetApiProxyAsync(org, apiProxyName);
-                            ApiProxyWithMetadata apiPRoxy = importSucceeded.GetAwaiter().GetResult();
-                            if (apiPRoxy != null && apiPRoxy.revision.Any())
+                            ApiProxyWithMetadata apiProxy = importSucceeded.GetAwaiter().GetResult();
+                            if (apiProxy != null && apiProxy.revision.Any())
                             {
-                                var deployed = ApiCalls.DeployApiProxy(org, env, apiProxyName, apiPRoxy.revision.Last());
+                                var deployed = ApiCalls.DeployApiProxy(org, env, apiProxyName, apiProxy.revision.Last());
                             }
 
                             var apiRootDirectory = Path.Combine(path, apiProxyName);
