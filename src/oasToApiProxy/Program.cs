@@ -62,7 +62,7 @@ namespace oasToApiProxy
                     UseShellExecute = false
                 });
                 var apiProxyName = specNameWithNoExtension.Replace('.', '_').Split('.')[0];
-                var path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 var commandToRun = "openapi2apigee generateApi \"" + apiProxyName + "\" -s \"" + Path.Combine(specsDirectory, specFileName) + "\" -d \"" + path + "\"";
 
                 process.StandardInput.WriteLine(commandToRun);
